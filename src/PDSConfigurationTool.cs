@@ -77,9 +77,10 @@ namespace PDSConfigurationTool
         }
 
         /// <summary>
-        /// Reads the message until the closing tag named endElement. For each name in attributes it
-        /// returns the first XML attribute of a matching element, at the same index. If several
-        /// elements match, the last one wins. Names with no match stay null.
+        /// Reads the message until the closing tag named endElement, or to its end when no such tag
+        /// comes. For each name in attributes it returns the first XML attribute of a matching
+        /// element, at the same index. If several elements match, the last one wins. Names with no
+        /// match stay null.
         /// </summary>
         public string[] ExtractAttributes(USBInMessage inMessage, string endElement, string[] attributes)
         {
@@ -90,8 +91,7 @@ namespace PDSConfigurationTool
 
             while (!end)
             {
-                reader.Read();
-                if ((reader.NodeType == XmlNodeType.EndElement) && (reader.Name == endElement))
+                if (!reader.Read() || ((reader.NodeType == XmlNodeType.EndElement) && (reader.Name == endElement)))
                 {
                     end = true;
                 }

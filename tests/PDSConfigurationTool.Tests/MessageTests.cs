@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using PDSConfigurationTool;
 using Xunit;
@@ -83,13 +84,19 @@ namespace PDSConfigurationTool.Tests
         }
 
         [Fact]
-        public void ExtractAttributesTakesTheLastMatchAndLeavesMissingNamesNull()
+        public async Task ExtractAttributesTakesTheLastMatchLeavesMissingNamesNullAndStopsAtTheEndOfInput()
         {
             string xml = "<R><E.a V=\"1\"/><E.a V=\"2\"/></R>";
 
             Assert.Equal(
                 new[] { "2", null },
                 new POCT1AMessage().ExtractAttributes(InFrame(USBMessage.XMLDATA_MESSAGE, (uint)xml.Length + 1, xml), "R", new[] { "E.a", "E.b" }));
+
+            // A reply without the expected closing tag ends at the end of input.
+            Task<string[]> otherReply = Task.Run(() =>
+                new POCT1AMessage().ExtractAttributes(InFrame(USBMessage.XMLDATA_MESSAGE, (uint)xml.Length + 1, xml), "S", new[] { "E.a" }));
+            Assert.Same(otherReply, await Task.WhenAny(otherReply, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal(new[] { "2" }, await otherReply);
         }
 
         [Fact]
