@@ -30,7 +30,7 @@ namespace PDSConfigurationTool
             {
                 // Opening the device and always disposing it in finally means every public call is
                 // a separate USB session.
-                device = OpenUSBDriver();;
+                device = OpenUSBDriver();
 
                 // One retry is enough here, since only liveness is checked and the XML content is
                 // not used.
