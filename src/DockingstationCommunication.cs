@@ -81,7 +81,7 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
                 // The reply to the ACK is read, though not checked, so the next read starts at the
                 // DST.R01 message.
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
                 // "read" Unsolicated DST.R01 info
                 reader = XmlReader.Create(inMsg.getXMLData);
@@ -97,7 +97,7 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
                 // This read takes the station's reply to the final ACK so it is not left queued
                 // for the next session.
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
             }
             finally
             {
@@ -122,7 +122,7 @@ namespace PDSConfigurationTool
                 outMsg = Poct1aMessage.CreateGetDockFactory();
                 iface.OutPipe.Write(outMsg.GetBuffer());
                 inMsg = new USBInMessage();
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
                 XmlReader reader = XmlReader.Create(inMsg.getXMLData);
                 string[] dockFactoryAttributes = new string[] {
@@ -150,13 +150,13 @@ namespace PDSConfigurationTool
                 outMsg = Poct1aMessage.CreateAck();
                 iface.OutPipe.Write(outMsg.GetBuffer());
                 inMsg = new USBInMessage();
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
                 // Get DockSetup single dock attributes
                 outMsg = Poct1aMessage.CreateGetDockSetup();
                 iface.OutPipe.Write(outMsg.GetBuffer());
                 inMsg = new USBInMessage();
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
                 reader = XmlReader.Create(inMsg.getXMLData);
                 string[] dockSetupAttributes = new string[] {
@@ -196,7 +196,7 @@ namespace PDSConfigurationTool
                 outMsg = Poct1aMessage.CreateAck();
                 iface.OutPipe.Write(outMsg.GetBuffer());
                 inMsg = new USBInMessage();
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
                 
                 return info;
             }
@@ -226,7 +226,7 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
                 // The station's reply to the SET request is read but its contents are not
                 // inspected.
-                iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152);
+                iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
                 XmlReader reader = XmlReader.Create(inMsg.getXMLData);
             }
@@ -248,7 +248,7 @@ namespace PDSConfigurationTool
             USBInMessage inMsg;
             // The heartbeat carries no payload; it is written on every poll so the station has a
             // message to answer.
-            USBOutMessage heartBeatMessage = new USBOutMessage(0x0FFFFFFDu, null);
+            USBOutMessage heartBeatMessage = new USBOutMessage(USBMessage.POLL_MESSAGE, null);
 
             do
             {
@@ -257,7 +257,7 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
 
                 // raise an exception if we could not read the specified amount of data from device
-                if (iface.InPipe.Read(inMsg.GetBuffer(), 0, 1152) != 1152)
+                if (iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE) != USBMessage.IN_MESSAGE_SIZE)
                 {
                     throw new OBRIRODockingStationException("device read failed");
                 }

@@ -250,7 +250,7 @@ namespace PDSConfigurationTool
     public class USBMessage
     {
         /// <summary>
-        /// Only XMLDATA_MESSAGE is used below.
+        /// The heartbeat that PollForUSBMessage writes. Only XMLDATA_MESSAGE is read below.
         /// </summary>
         public const uint POLL_MESSAGE = 0x0FFFFFFD;
         public const uint XMLDATA_MESSAGE = 0x01112451;
