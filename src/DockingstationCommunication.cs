@@ -34,7 +34,7 @@ namespace PDSConfigurationTool
 
                 // One retry is enough here, since only liveness is checked and the XML content is
                 // not used.
-                PollForUSBMessage(device.Interfaces.First<USBInterface>(), 1);
+                PollForUSBMessage(device.Interfaces.First(), 1);
             }
             finally
             {
@@ -54,7 +54,7 @@ namespace PDSConfigurationTool
                 device = OpenUSBDriver();
 
                 // Two retries give the station up to three polls to produce its Hello.
-                MemoryStream responseXml = PollForUSBMessage(device.Interfaces.First<USBInterface>(), 2);
+                MemoryStream responseXml = PollForUSBMessage(device.Interfaces.First(), 2);
 
                 // A null result means every poll came back without XML, so the station never sent
                 // its Hello.
@@ -73,7 +73,7 @@ namespace PDSConfigurationTool
                     throw new OBRIRODockingStationException("Expected Hello");
                 }
 
-                USBInterface iface = device.Interfaces.First<USBInterface>();
+                USBInterface iface = device.Interfaces.First();
 
                 // send ACK for Hello message
                 outMsg = Poct1aMessage.CreateAck();
@@ -116,7 +116,7 @@ namespace PDSConfigurationTool
             {
                 device = OpenUSBDriver();
 
-                USBInterface iface = device.Interfaces.First<USBInterface>();
+                USBInterface iface = device.Interfaces.First();
 
                 // Get DockFactory single dock attributes
                 outMsg = Poct1aMessage.CreateGetDockFactory();
@@ -217,7 +217,7 @@ namespace PDSConfigurationTool
             {
                 device = OpenUSBDriver();
 
-                USBInterface iface = device.Interfaces.First<USBInterface>();
+                USBInterface iface = device.Interfaces.First();
 
                 // start a transfer 
                 outMsg = Poct1aMessage.CreateSetDockSetup(pdInfo);
