@@ -124,7 +124,6 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
                 iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
-                XmlReader reader = XmlReader.Create(inMsg.getXMLData);
                 string[] dockFactoryAttributes = new string[] {
                     "DOCKFACTORY.serial_nbr",      // serial number
                     "DOCKFACTORY.MAC_adr"          // MAC address
@@ -158,7 +157,6 @@ namespace PDSConfigurationTool
                 inMsg = new USBInMessage();
                 iface.InPipe.Read(inMsg.GetBuffer(), 0, USBMessage.IN_MESSAGE_SIZE);
 
-                reader = XmlReader.Create(inMsg.getXMLData);
                 string[] dockSetupAttributes = new string[] {
                     "DOCKSETUP.dhcp",              // DHCP status "OFF" || "ON"
                     "DOCKSETUP.ip_address",        // IP address

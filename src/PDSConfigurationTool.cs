@@ -422,7 +422,7 @@ namespace PDSConfigurationTool
             bool result = true;
             try
             {
-                System.Net.IPAddress ip = System.Net.IPAddress.Parse(ipStr);
+                System.Net.IPAddress.Parse(ipStr);
             }
             catch (Exception)
             {
